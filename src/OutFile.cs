@@ -31,40 +31,39 @@ namespace GetOutInfo
         {
             const int sectionRecord = 48;
             const int sectionHeaderOffset = 22;
-            const int nameOffset = 40;
-            const int FILE_OFFSET_Offset = 16;
-            const int RAW_DATA_Offset = 20;
-            int i, stringTableAddr, optionalHeaderSize, sectionNum, symbolTableAddr, stringTableCount;
-            uint rawDataPointer;
-            ushort FILE_eader_Offset_Size;
+            const int flagsOffset = 40;
+            const int sizeOffset = 16;
+            const int rawDataOffset = 20;
+            int i, stringTableAddr, optionalHeaderSize, sectionNum, symbolTableAddr, symbolCount;
+            uint flags;
             ushort numOfSections;
             string stringSectionName;
             char[] sectionName = new char[8 + 1];
 
             // Header fields: section count at byte 2, symbol table position at 8, symbol count at
             // 12, optional header size at 16; section records begin at 22 plus that size.
-            FILE_eader_Offset_Size = (ushort)((ushort)data[17] << 8 | (ushort)data[16]);
+            optionalHeaderSize = (ushort)((ushort)data[17] << 8 | (ushort)data[16]);
             numOfSections = (ushort)((ushort)data[3] << 8 | (ushort)data[2]);
             symbolTableAddr = Mem4(data, 8);
-            stringTableCount = Mem4(data, 12);
+            symbolCount = Mem4(data, 12);
             // The string table starts right after the symbol table, whose entries are 18 bytes
             // each; e.g. a symbol table at 0x1000 with 10 entries puts it at 0x1000 + 180 =
             // 0x10B4.
-            stringTableAddr = symbolTableAddr + stringTableCount * 18;
+            stringTableAddr = symbolTableAddr + symbolCount * 18;
 
             for (sectionNum = 0; sectionNum < numOfSections; sectionNum++)
             {
                 // This holds the word at offset 40 of the 48-byte record and is tested as flags;
                 // offset 20 gives the data position and offset 16 the size.
-                rawDataPointer = (uint)Mem4(data, sectionHeaderOffset + FILE_eader_Offset_Size + sectionNum * sectionRecord + nameOffset);
-                fileOffset = Mem4(data, sectionHeaderOffset + FILE_eader_Offset_Size + sectionNum * sectionRecord + RAW_DATA_Offset);
-                int size = Mem4(data, sectionHeaderOffset + FILE_eader_Offset_Size + sectionNum * sectionRecord + FILE_OFFSET_Offset);
+                flags = (uint)Mem4(data, sectionHeaderOffset + optionalHeaderSize + sectionNum * sectionRecord + flagsOffset);
+                fileOffset = Mem4(data, sectionHeaderOffset + optionalHeaderSize + sectionNum * sectionRecord + rawDataOffset);
+                int size = Mem4(data, sectionHeaderOffset + optionalHeaderSize + sectionNum * sectionRecord + sizeOffset);
                 // Sections with flag bit 0x10 set or a size of zero are never matched.
-                if ((rawDataPointer & 0x00000010) == 0x0 && size != 0)
+                if ((flags & 0x00000010) == 0x0 && size != 0)
                 {
                     for (i = 0; i < 8; i++)
                     {
-                        sectionName[i] = (char)data[sectionHeaderOffset + FILE_eader_Offset_Size + sectionNum * sectionRecord + i];
+                        sectionName[i] = (char)data[sectionHeaderOffset + optionalHeaderSize + sectionNum * sectionRecord + i];
                     }
 
                     stringSectionName = "";
