@@ -42,8 +42,8 @@ namespace GetOutInfo
 
             // Header fields: section count at byte 2, symbol table position at 8, symbol count at
             // 12, optional header size at 16; section records begin at 22 plus that size.
-            optionalHeaderSize = (ushort)((ushort)data[17] << 8 | (ushort)data[16]);
-            numOfSections = (ushort)((ushort)data[3] << 8 | (ushort)data[2]);
+            optionalHeaderSize = data[17] << 8 | data[16];
+            numOfSections = (ushort)(data[3] << 8 | data[2]);
             symbolTableAddr = Mem4(data, 8);
             symbolCount = Mem4(data, 12);
             // The string table starts right after the symbol table, whose entries are 18 bytes
