@@ -74,10 +74,7 @@ namespace GetOutInfo
                 ValidateNames = true
             };
 
-            if (String.IsNullOrWhiteSpace(textBoxPath.Text))
-            {
-            }
-            else
+            if (!String.IsNullOrWhiteSpace(textBoxPath.Text))
             {
                 dlg.InitialDirectory = Path.GetDirectoryName(textBoxPath.Text);
             }
@@ -86,7 +83,7 @@ namespace GetOutInfo
 
             // Display OpenFileDialog by calling ShowDialog method
             bool? result = dlg.ShowDialog();
-            if (result == true && result != null)
+            if (result == true)
             {
                 textBoxPath.Text = dlg.FileName;
 
